@@ -6,6 +6,8 @@ using Il2Cpp;
 using UnityEngine;
 using System.Collections;
 
+[assembly: MelonInfo(typeof(CollectionRangeMod.CollectionRangeMod), "Collection Range Mod", "1.0.0", "evvilin")]
+
 namespace CollectionRangeMod
 {
     public class CollectionRangeMod : MelonMod
