@@ -85,6 +85,7 @@ public class ModTests
     public void SpawnWidensBothRadiiAfterHalfASecond()
     {
         var player = Spawn();
+        Spawn(); // the one-second loop follows only the newest player
         Run(0.6);
         Assert.Equal((400f, 400f), Radii(player));
     }
