@@ -77,7 +77,9 @@ public class ModTests
     public void LoadWritesDefaultSettingsAndPatchesInit()
     {
         Assert.Contains("Collection Range Mod loaded successfully!", Logged());
-        Assert.True(File.Exists("UserData/SharedModConfig.json"));
+        var written = JsonSerializer.Deserialize<ConfigData>(File.ReadAllText("UserData/SharedModConfig.json"))!.CollectionRangeMod;
+        Assert.True(written.Enabled);
+        Assert.False(written.ShowDebugMessages);
         Assert.Single(Harmony.GetPatchInfo(typeof(PlayerModelECS).GetMethod("Init"))!.Postfixes);
     }
 
