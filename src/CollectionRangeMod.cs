@@ -57,9 +57,7 @@ namespace CollectionRangeMod
                 // Start coroutines for periodic checks but don't run continuous logic
                 if (currentPlayerModel != null && !isPeriodicCheckActive)
                 {
-                    bool lootModEnabled = SharedModConfig.ModConfig.Config.CollectionRangeMod.Enabled;
-
-                    if (lootModEnabled)
+                    if (SharedModConfig.ModConfig.Config.CollectionRangeMod.Enabled)
                     {
                         MelonCoroutines.Start(PeriodicCheckCoroutine());
                         // Never reset, so the loop starts at most once, keeps running while
